@@ -524,11 +524,10 @@ namespace DortaLia
                 string ret = client.DownloadString("http://checkip.dyndns.org/");
                 // The offset of 20 is the length of "Current IP Address:" (19) plus the following
                 // space. When the marker is absent IndexOf gives -1, so first becomes 19 and the
-                // test below still passes; only a marker at position 0 or absence could matter, so
-                // first > 0 does not detect a missing marker.
+                // test below returns an empty string.
                 int first = ret.IndexOf(("Current IP Address:") ) + 20;
                 int last = 0;
-                if (first > 0)
+                if (first >= 20)
                 {
                     last = ret.IndexOf("</body>", first);
                     // Length is last - first; if "</body>" is not found after first, last is -1

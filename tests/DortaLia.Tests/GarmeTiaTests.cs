@@ -1,4 +1,7 @@
 using System;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
 using DortaLia;
 using GeoServices;
 using Xunit;
@@ -21,6 +24,13 @@ namespace DortaLia.Tests
 
     public class GarmeTiaTests : IClassFixture<StandIn>
     {
+        private readonly StandIn oStandIn;
+
+        public GarmeTiaTests(StandIn oStandIn)
+        {
+            this.oStandIn = oStandIn;
+        }
+
         #region "Jobs"
         [Fact]
         public void LookupCustomIP_Geobytes_FillsTheRowOfTheAddress()
@@ -98,6 +108,34 @@ namespace DortaLia.Tests
             Assert.False(oGarmeTia.LookupCustomIP("10.1.2.3", GarmeTia.ServerTypes.Geobytes));
             Assert.Equal("Germany", oGarmeTia.Country);
             Assert.Equal("030", oGarmeTia.AreaCode);
+        }
+
+        [Fact]
+        public void GetCurrentIP_PageWithoutMarker_GivesEmptyString()
+        {
+            // Another page takes port 80 while the stand-in is stopped
+            oStandIn.oServer.Dispose();
+            try
+            {
+                using (HttpListener oListener = new HttpListener())
+                {
+                    oListener.Prefixes.Add("http://+:80/");
+                    oListener.Start();
+                    Task.Run(() =>
+                    {
+                        HttpListenerContext oContext = oListener.GetContext();
+                        byte[] bPage = Encoding.UTF8.GetBytes("<html><body>Service temporarily unavailable</body></html>");
+                        oContext.Response.OutputStream.Write(bPage, 0, bPage.Length);
+                        oContext.Response.Close();
+                    });
+
+                    Assert.Equal("", GarmeTia.GetCurrentIP());
+                }
+            }
+            finally
+            {
+                oStandIn.oServer = new GeoServer();
+            }
         }
         #endregion
     }
