@@ -268,7 +268,6 @@ namespace DortaLia
         public bool LookupCustomIP(string ipAddress, ServerTypes serverType)
         {
             string strURL;
-            WebClient wXMLResult;
             byte[] bXMLResults;
 
             bool bReturnValue;
@@ -297,7 +296,7 @@ namespace DortaLia
                         break;
                 }
                 
-                wXMLResult = new WebClient();
+                using WebClient wXMLResult = new WebClient();
                 // DownloadData throws WebException on network or HTTP errors; the catch maps every
                 // exception to a false return.
                 bXMLResults = wXMLResult.DownloadData(strURL.ToString());
@@ -330,7 +329,7 @@ namespace DortaLia
                 string strURL = "http://www.geobytes.com/IpLocator.htm?GetLocation&template=" + strTemplateFileName;
                 // No Internet check is made first here, unlike LookupCustomIP; failures surface as
                 // exceptions from DownloadData.
-                WebClient wXMLResult = new WebClient();
+                using WebClient wXMLResult = new WebClient();
                 byte[] bXMLResults = wXMLResult.DownloadData(strURL.ToString());
 
                 // Process XML results and populate properties
@@ -403,6 +402,7 @@ namespace DortaLia
 
                                 // Geobytes & Cdyne
                                 case "countryid":
+                                case "CountryId":
                                     strCountryID = oElementRoot.ChildNodes[i].InnerText;
                                     break;
                                 case "country":
@@ -410,40 +410,50 @@ namespace DortaLia
                                     strCountry = oElementRoot.ChildNodes[i].InnerText;
                                     break;
                                 case "fips":
+                                case "Fips":
                                     strFips = oElementRoot.ChildNodes[i].InnerText;
                                     break;
                                 case "iso2":
+                                case "Iso2":
                                     strIso2 = oElementRoot.ChildNodes[i].InnerText;
                                     break;
                                 case "iso3":
+                                case "Iso3":
                                     strIso3 = oElementRoot.ChildNodes[i].InnerText;
                                     break;
                                 case "ison":
+                                case "Ison":
                                     strIson = oElementRoot.ChildNodes[i].InnerText;
                                     break;
                                 case "internet":
                                     strInternet = oElementRoot.ChildNodes[i].InnerText;
                                     break;
                                 case "comment":
+                                case "Comment":
                                     strComment = oElementRoot.ChildNodes[i].InnerText;
                                     break;
 
                                 // Geobytes & Cdyne
                                 case "regionid":
+                                case "RegionId":
                                     strRegionID = oElementRoot.ChildNodes[i].InnerText;
                                     break;
                                 case "region":
+                                case "Region":
                                     strRegion = oElementRoot.ChildNodes[i].InnerText;
                                     break;
                                 case "code":
+                                case "Code":
                                     strCode = oElementRoot.ChildNodes[i].InnerText;
                                     break;
                                 case "adm":
+                                case "Adm":
                                     strAdm = oElementRoot.ChildNodes[i].InnerText;
                                     break;
 
                                 // Geobytes & Cdyne
                                 case "cityid":
+                                case "CityId":
                                     strCityID = oElementRoot.ChildNodes[i].InnerText;
                                     break;
                                 case "city":
@@ -459,6 +469,7 @@ namespace DortaLia
                                     strLongitude = oElementRoot.ChildNodes[i].InnerText;
                                     break;
                                 case "timezone":
+                                case "TimeZone":
                                     strTimeZone = oElementRoot.ChildNodes[i].InnerText;
                                     break;
 
@@ -472,6 +483,7 @@ namespace DortaLia
 
                                 // Geobytes & Cdyne
                                 case "market":
+                                case "Market":
                                     strMarket = oElementRoot.ChildNodes[i].InnerText;
                                     break;
                                 case "certainty":
@@ -517,8 +529,7 @@ namespace DortaLia
         /// <returns>Returns current computers IP Address</returns>
         public static string GetCurrentIP()
         {
-            // The WebClient is not disposed here.
-            WebClient client = new WebClient();
+            using WebClient client = new WebClient();
             try
             {
                 string ret = client.DownloadString("http://checkip.dyndns.org/");

@@ -22,8 +22,8 @@ namespace GeoServices
         // Element names that processXMLResult reads for Geobytes; IP and ipaddress hold the address
         private static readonly string[] strGeobytesNames = { "IP", "countryid", "country", "fips", "iso2", "iso3", "ison", "internet", "comment", "regionid", "region", "code", "adm", "cityid", "city", "latitude", "longitude", "timezone", "dmaid", "dma", "market", "certainty", "locationcode", "ipaddress" };
 
-        // Element names of a Cdyne answer
-        private static readonly string[] strCdyneNames = { "Country", "City", "StateProvince", "AreaCode", "Latitude", "Longitude", "Certainty" };
+        // Element names of a Cdyne answer, as the library lists them, for the properties it fills for Cdyne
+        private static readonly string[] strCdyneNames = { "CountryId", "Country", "Fips", "Iso2", "Iso3", "Ison", "internet", "Comment", "RegionId", "Region", "Code", "Adm", "CityId", "City", "Latitude", "Longitude", "TimeZone", "Market", "Certainty", "StateProvince", "AreaCode" };
 
         private readonly string[] strColumns;
         private readonly List<string[]> oRows;

@@ -61,6 +61,8 @@ namespace DortaLia.Tests
             Assert.Equal("-33.8688", oGarmeTia.Latitude);
             Assert.Equal("151.2093", oGarmeTia.Longitude);
             Assert.Equal("68", oGarmeTia.Certainty);
+            Assert.Equal(new[] { "15", "AS", "AU", "AUS", "36", "Documentation range", "9", "New South Wales", "NSW", "AS02", "1123", "+10:00", "Sydney" },
+                new[] { oGarmeTia.CountryID, oGarmeTia.Fips, oGarmeTia.Iso2, oGarmeTia.Iso3, oGarmeTia.Ison, oGarmeTia.Comment, oGarmeTia.RegionID, oGarmeTia.Region, oGarmeTia.Code, oGarmeTia.Adm, oGarmeTia.CityID, oGarmeTia.TimeZone, oGarmeTia.Market });
             Assert.Null(oGarmeTia.IP);
         }
 
