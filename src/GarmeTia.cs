@@ -299,7 +299,7 @@ namespace DortaLia
                 using WebClient wXMLResult = new WebClient();
                 // DownloadData throws WebException on network or HTTP errors; the catch maps every
                 // exception to a false return.
-                bXMLResults = wXMLResult.DownloadData(strURL.ToString());
+                bXMLResults = wXMLResult.DownloadData(strURL);
 
                 // Process XML results and populate properties
                 bReturnValue = processXMLResult(bXMLResults);
@@ -330,7 +330,7 @@ namespace DortaLia
                 // No Internet check is made first here, unlike LookupCustomIP; failures surface as
                 // exceptions from DownloadData.
                 using WebClient wXMLResult = new WebClient();
-                byte[] bXMLResults = wXMLResult.DownloadData(strURL.ToString());
+                byte[] bXMLResults = wXMLResult.DownloadData(strURL);
 
                 // Process XML results and populate properties
                 return processXMLResult(bXMLResults);
@@ -536,7 +536,7 @@ namespace DortaLia
                 // The offset of 20 is the length of "Current IP Address:" (19) plus the following
                 // space. When the marker is absent IndexOf gives -1, so first becomes 19 and the
                 // test below returns an empty string.
-                int first = ret.IndexOf(("Current IP Address:") ) + 20;
+                int first = ret.IndexOf("Current IP Address:") + 20;
                 int last = 0;
                 if (first >= 20)
                 {
